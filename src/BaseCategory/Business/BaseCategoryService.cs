@@ -1,16 +1,12 @@
 using AutoMapper;
-using S_ERP.BaseService.DB;
+using GALREVAN.BaseService.DB;
 using GALREVAN.BaseCategories.Models;
 using GALREVAN.BaseCategory.Business.Interceptors;
-using GALREVAN.BaseService.DB.Repository;
 using GALREVAN.BaseService.Entities;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.Constants;
-using GALREVAN.Framework.Entities;
-using GALREVAN.Framework.Services;
-using GALREVAN.Metadata.Models;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -1,0 +1,7 @@
+namespace GALREVAN.BaseService.Entities.Enums;
+
+public enum BaseCategoryStatus : byte
+{
+    Draft = 0,
+    Published = 1
+}
