@@ -87,8 +87,8 @@ public class BaseCategoryRepository : IBaseCategoryRepository
     }
 
     /// <summary>
-    /// Uses the same cache key as the overload above, so whichever overload runs first fills the
-    /// entry the other one reads. InvalidCache clears both.
+    /// Reads what the query model asks for from the database, untracked: a snapshot that does not
+    /// touch the cached list of the overload above.
     /// </summary>
     public virtual async Task<IEnumerable<BaseCategoryEntity>> ListAllAsync(
         Guid applicationId,
@@ -96,11 +96,8 @@ public class BaseCategoryRepository : IBaseCategoryRepository
         BaseCategoryQueryModel queryModel
     )
     {
-        var cacheKey = BuildAllCacheKey(applicationId, type);
-        return await _cacheService.GetOrCreate(cacheKey, async () =>
-            await BuildQuery(applicationId, type, queryModel).OrderBy(x => x.c_left)
-                .ToListAsync()
-        );
+        return await BuildQuery(applicationId, type, queryModel).AsNoTracking().OrderBy(x => x.c_left)
+            .ToListAsync();
     }
 
     public virtual async Task<IEnumerable<BaseCategoryEntity>> GetAncestors(
@@ -426,6 +423,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
                 baseCategory = new BaseCategoryEntity();
                 createNew = true;
                 baseCategory.ApplicationId = applicationId;
+                baseCategory.Type = type;
                 baseCategory.Id = model.Id == null || model.Id == Guid.Empty ? Guid.NewGuid() : model.Id.Value;
             }
 
@@ -455,6 +453,9 @@ public class BaseCategoryRepository : IBaseCategoryRepository
             if (!string.IsNullOrWhiteSpace(model.Description)) baseCategory.Description = model.Description;
             if (!string.IsNullOrWhiteSpace(model.ImageUrl)) baseCategory.ImageUrl = model.ImageUrl;
             if (!string.IsNullOrWhiteSpace(model.MetaContentType)) baseCategory.MetaContentType = model.MetaContentType;
+            if (!string.IsNullOrWhiteSpace(model.CompletePath)) baseCategory.CompletePath = model.CompletePath;
+            if (!string.IsNullOrWhiteSpace(model.CompleteCode)) baseCategory.CompleteCode = model.CompleteCode;
+            if (!string.IsNullOrWhiteSpace(model.CompleteName)) baseCategory.CompleteName = model.CompleteName;
             if (model.Order != null) baseCategory.Order = model.Order;
             if (model.StatusObj != null) baseCategory.StatusObj = model.StatusObj.Value;
             if (model.ACLObject != null)
@@ -467,6 +468,8 @@ public class BaseCategoryRepository : IBaseCategoryRepository
             baseCategory.LastModifiedByUserId = actorId;
             if (createNew)
                 _dbContext.Categories.Add(baseCategory);
+            else
+                _dbContext.Categories.Update(baseCategory);
             updated.Add(baseCategory);
         }
 
@@ -545,7 +548,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
     public virtual async Task UpdateChildrenCompletePath(Guid applicationId, string type, BaseCategoryEntity current, Guid actorId)
     {
         if (current == null) return;
-        var children = await GetDescendents(applicationId, type, current.Id);
+        var children = await GetDescendants(applicationId, type, current.Id, false);
         if (children == null || !children.Any())
             return;
         children.FillCompletePathInfo(current);

@@ -324,9 +324,9 @@ namespace GALREVAN.BaseCategory.Business
                 {
                     var old = oldBaseCategories.FirstOrDefault(x => x.Id == item.Id)?.Clone();
                     // Hooks take an entity rather than a patch, so one is built from the patch
-                    // fields. StatusObj and IsActive fall back to the stored values when the patch
-                    // leaves them null. Every other field is passed exactly as given in the patch,
-                    // including nulls.
+                    // fields. StatusObj and IsActive fall back to the stored values (the entity's
+                    // defaults for a new category) when the patch leaves them null. Every other
+                    // field is passed exactly as given in the patch, including nulls.
                     var viewModel = new BaseCategoryEntity
                         {
                             Id = item.Id ?? Guid.Empty,
@@ -340,7 +340,7 @@ namespace GALREVAN.BaseCategory.Business
                         CompleteCode = item.CompleteCode,
                         CompleteName = item.CompleteName,
                         Order = item.Order,
-                        StatusObj = item.StatusObj ?? old.StatusObj,
+                        StatusObj = item.StatusObj ?? old?.StatusObj ?? default,
                         ImageUrl = item.ImageUrl,
                         ACLObject = item.ACLObject,
                         MetadataContentObjs = item.MetadataContentObjs,
@@ -348,7 +348,7 @@ namespace GALREVAN.BaseCategory.Business
                         // Add extra if needed
                         MetaContentType = item.MetaContentType,
                         LabelsObjs = item.LabelsObjs,
-                        IsActive = item.IsActive ?? old.IsActive,
+                        IsActive = item.IsActive ?? old?.IsActive ?? default,
                         };
 
                     // Hooks receive this built entity, not the patch itself. Changes a hook makes
