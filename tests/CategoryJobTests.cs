@@ -2,6 +2,7 @@ using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.BaseCategories.Models;
+using GALREVAN.BaseCategory.Business;
 using GALREVAN.BaseService.DB;
 using GALREVAN.BaseService.Entities;
 using GALREVAN.BaseService.Entities.Enums;
@@ -205,17 +206,15 @@ public class CategoryJobTests : CategoryTestBase
         var tree = await AddTreeAsync();
         var electronics = await Call(service => service.FindAsync(ApplicationId, Type, tree.Electronics.Id));
 
-        await CallRepository(async repository =>
-        {
-            await repository.UpdateParentPathJob(ApplicationId, Type, electronics, ActorId);
-            return true;
-        });
+        BackgroundJob.Enqueue<IBaseCategoryRepository>(repository => repository.UpdateParentPathJob(ApplicationId, Type, electronics, ActorId));
+        await Host.WaitForJobsAsync();
 
         var below = (await Call(service => service.ListAllAsync(ApplicationId, Type))).ToList();
         Assert.Equal(new[] { "electronics", "electronics/phones", "electronics/phones/smart-phones", null },
             below.Select(x => x.CompleteCode));
+        Assert.Equal(new[] { $"{tree.Electronics.Id}", $"{tree.Electronics.Id}/{tree.Phones.Id}", $"{tree.Electronics.Id}/{tree.Phones.Id}/{tree.SmartPhones.Id}", null },
+            below.Select(x => x.CompletePath));
         Assert.Equal("Electronics/Phones/Smart Phones", below[2].CompleteName);
-        Assert.Equal($"{tree.Electronics.Id}/{tree.Phones.Id}/{tree.SmartPhones.Id}", below[2].CompletePath);
     }
 
     [Fact]
