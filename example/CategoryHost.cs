@@ -71,12 +71,14 @@ public sealed class CategoryHost : IAsyncDisposable
     {
         var monitoring = Services.GetRequiredService<JobStorage>().GetMonitoringApi();
         var deadline = DateTime.UtcNow.AddSeconds(30);
-        for (var idle = 0; idle < 2; await Task.Delay(50))
+        // Two idle looks in a row, as a job leaves the queue a moment before it is processing.
+        var idle = 0;
+        while (idle < 2)
         {
             if (DateTime.UtcNow > deadline)
                 throw new TimeoutException("Hangfire still has jobs queued or running.");
+            await Task.Delay(50);
             var statistics = monitoring.GetStatistics();
-            // Two idle looks in a row, as a job leaves the queue a moment before it is processing.
             idle = statistics.Enqueued == 0 && statistics.Processing == 0 ? idle + 1 : 0;
         }
     }
