@@ -11,6 +11,8 @@ namespace SqlServerStandIn;
 public class SqlServerStandInCommand : SqliteCommand
 {
     private const string ProceduresTable = "__StandInProcedures";
+    private const string CreateProceduresTable =
+        $"CREATE TABLE IF NOT EXISTS {ProceduresTable} (Name TEXT PRIMARY KEY, Parameters TEXT, Body TEXT); ";
     private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
     private static readonly Regex CreateProcedure = new Regex(
         @"^(?:\s|--[^\n]*\n)*CREATE\s+PROC(?:EDURE)?\s+(?:\[?dbo\]?\.)?\[?(?<name>\w+)\]?(?<parameters>.*?)\s+AS\s+BEGIN\s+(?<body>.*)\s+END\s*;?\s*$", Options);
@@ -39,7 +41,7 @@ public class SqlServerStandInCommand : SqliteCommand
 
     private void StoreProcedure(string name, string parameters, string body)
     {
-        CommandText = $"CREATE TABLE IF NOT EXISTS {ProceduresTable} (Name TEXT PRIMARY KEY, Parameters TEXT, Body TEXT); " +
+        CommandText = CreateProceduresTable +
                       $"INSERT INTO {ProceduresTable} (Name, Parameters, Body) VALUES (@Name, @Parameters, @Body);";
         Parameters.Clear();
         Parameters.AddWithValue("@Name", name);
@@ -55,7 +57,7 @@ public class SqlServerStandInCommand : SqliteCommand
     {
         using var lookup = Connection.CreateCommand();
         lookup.Transaction = Transaction;
-        lookup.CommandText = $"CREATE TABLE IF NOT EXISTS {ProceduresTable} (Name TEXT PRIMARY KEY, Parameters TEXT, Body TEXT); " +
+        lookup.CommandText = CreateProceduresTable +
                              $"SELECT Parameters, Body FROM {ProceduresTable} WHERE Name = @Name;";
         lookup.Parameters.AddWithValue("@Name", name);
         using var reader = lookup.ExecuteReader();
