@@ -59,13 +59,19 @@ public class CategoryJobTests : CategoryTestBase
         await Call(service => service.PatchUpdateAsync(ApplicationId, Type, new[]
         {
             new BaseCategoryPatchUpdateRequest { Id = tree.Books.Id, Name = "Novels" },
-            new BaseCategoryPatchUpdateRequest { Id = Guid.NewGuid(), Code = "comics", Name = "Comics", ParentId = tree.Books.Id, IsActive = true }
+            new BaseCategoryPatchUpdateRequest { Id = Guid.NewGuid(), Code = "comics", Name = "Comics", ParentId = tree.Books.Id, IsActive = true },
+            new BaseCategoryPatchUpdateRequest { Name = "Magazines" },
+            new BaseCategoryPatchUpdateRequest { Code = "atlases" }
         }, ActorId));
         await Host.WaitForJobsAsync();
 
         Assert.Equal("Novels", (await Call(service => service.FindAsync(ApplicationId, Type, tree.Books.Id))).Name);
         var comics = await Call(service => service.FindByAliasAsync(ApplicationId, Type, "comics"));
         Assert.Equal((tree.Books.Id, 2), (comics.ParentId, comics.c_level));
+        Assert.Equal(ActorId, comics.CreatedByUserId);
+        Assert.NotEqual(default, comics.CreatedOnDate);
+        Assert.Null(await Call(service => service.FindByAliasAsync(ApplicationId, Type, "tablets")));
+        Assert.Null(await Call(service => service.FindByNameAsync(ApplicationId, Type, "Tablets")));
     }
 
     [Fact]
@@ -75,8 +81,11 @@ public class CategoryJobTests : CategoryTestBase
 
         await Call(service => service.DeleteAsync(ApplicationId, Type, tree.Books.Id, ActorId));
         var deleted = await Call(service => service.DeleteManyAsync(ApplicationId, Type, new[] { tree.SmartPhones.Id, tree.Phones.Id }, ActorId));
+        var unknownOrGone = await Call(service => service.DeleteManyAsync(ApplicationId, Type, new[] { Guid.NewGuid(), tree.Books.Id }, ActorId));
 
         Assert.All(deleted, x => Assert.True(x.IsDeleted));
+        Assert.Empty(unknownOrGone);
+        Assert.Null(await Call(service => service.DeleteAsync(ApplicationId, Type, tree.Books.Id, ActorId)));
         Assert.Equal("electronics:1[1,2]", Describe(await CallRepository(repository => repository.ListAllAsync(ApplicationId, Type))));
     }
 

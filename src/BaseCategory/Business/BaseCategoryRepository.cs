@@ -230,7 +230,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
     {
         var basecategories = await ListAllAsync(applicationId, type);
         return basecategories.FirstOrDefault(x =>
-            x.Code.Equals(code, StringComparison.OrdinalIgnoreCase) && !x.IsDeleted);
+            string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase) && !x.IsDeleted);
     }
 
     /// <summary>
@@ -244,7 +244,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
     {
         var basecategories = await ListAllAsync(applicationId, type);
         return basecategories.FirstOrDefault(x =>
-            x.Name.Contains(name, StringComparison.OrdinalIgnoreCase) && !x.IsDeleted);
+            x.Name?.Contains(name, StringComparison.OrdinalIgnoreCase) == true && !x.IsDeleted);
     }
 
     public virtual async Task<BaseCategoryEntity> FindByCodeWithoutCacheAsync(
@@ -424,6 +424,8 @@ public class BaseCategoryRepository : IBaseCategoryRepository
                 createNew = true;
                 baseCategory.ApplicationId = applicationId;
                 baseCategory.Type = type;
+                baseCategory.CreatedByUserId = actorId;
+                baseCategory.CreatedOnDate = DateTime.Now;
                 baseCategory.Id = model.Id == null || model.Id == Guid.Empty ? Guid.NewGuid() : model.Id.Value;
             }
 
@@ -474,7 +476,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
         }
 
         await _dbContext.SaveChangesAsync();
-        if (reorder)
+        if (reorder && loopUpdateChildrenPath)
             Hangfire.BackgroundJob.Enqueue(() => ReorderCategories(applicationId, type));
         if (refreshCache)
             InvalidCache(applicationId, type);
@@ -511,6 +513,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
         {
             // Reads without the cache so that the flag is set on a row the context loads fresh.
             var category = await FindWithoutCacheAsync(applicationId, type, deldeleteId);
+            if (category == null) continue;
             // Soft delete only: the row stays, and every query here filters on IsDeleted.
             category.IsDeleted = true;
             _dbContext.Categories.Update(category);
