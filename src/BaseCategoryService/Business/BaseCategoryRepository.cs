@@ -213,7 +213,7 @@ namespace GALREVAN.BaseCategoryService.Business
             var all = await ListAllAsync(applicationId, type);
             // Codes are matched without regard to case, and the first match in tree order wins.
             return all.FirstOrDefault(x =>
-                x.Code.Equals(code, StringComparison.OrdinalIgnoreCase) && !x.IsDeleted);
+                string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase) && !x.IsDeleted);
         }
 
         public virtual async Task<BaseCategoryEntity> SaveAsync(
@@ -320,7 +320,7 @@ namespace GALREVAN.BaseCategoryService.Business
 
             // The tree bounds are renumbered later by a background job. Until it runs, c_left and
             // c_right of new or moved rows are stale.
-            if (reorder)
+            if (reorder && loopUpdateChildrenPath)
                 BackgroundJob.Enqueue(() => ReorderCategories(applicationId, type));
             
             // Callers that batch several saves can pass false here and invalidate the cache once
@@ -371,6 +371,9 @@ namespace GALREVAN.BaseCategoryService.Business
                     entity = new BaseCategoryEntity();
                     createNew = true;
                     entity.ApplicationId = applicationId;
+                    entity.Type = type;
+                    entity.CreatedByUserId = actorId;
+                    entity.CreatedOnDate = DateTime.Now;
                     entity.Id = model.Id == null || model.Id == Guid.Empty ? Guid.NewGuid() : model.Id.Value;
                 }
 
@@ -407,6 +410,12 @@ namespace GALREVAN.BaseCategoryService.Business
                     entity.ImageUrl = model.ImageUrl;
                 if (!string.IsNullOrWhiteSpace(model.MetaContentType))
                     entity.MetaContentType = model.MetaContentType;
+                if (!string.IsNullOrWhiteSpace(model.CompletePath))
+                    entity.CompletePath = model.CompletePath;
+                if (!string.IsNullOrWhiteSpace(model.CompleteCode))
+                    entity.CompleteCode = model.CompleteCode;
+                if (!string.IsNullOrWhiteSpace(model.CompleteName))
+                    entity.CompleteName = model.CompleteName;
                 if (model.Order != null)
                     entity.Order = model.Order;
                 
@@ -435,7 +444,7 @@ namespace GALREVAN.BaseCategoryService.Business
 
             // Unlike SaveAsync, a save that writes nothing is not treated as an error here.
             await _dbContext.SaveChangesAsync();
-            if (reorder)
+            if (reorder && loopUpdateChildrenPath)
                 BackgroundJob.Enqueue(() => ReorderCategories(applicationId, type));
             
             if (refreshCache)
@@ -448,6 +457,7 @@ namespace GALREVAN.BaseCategoryService.Business
             Guid actorId)
         {
             var category = await FindAsync(applicationId, type, id);
+            if (category == null) return null;
             // The row is soft-deleted only. It stays in the table but drops out of every cached
             // lookup after invalidation.
             category.IsDeleted = true;
@@ -474,6 +484,7 @@ namespace GALREVAN.BaseCategoryService.Business
                 foreach (var id in deleteIds)
                 {
                     var category = await FindAsync(applicationId, type, id);
+                    if (category == null) continue;
                     category.IsDeleted = true;
                     _dbContext.Categories.Update(category);
                     deleted.Add(category);
@@ -533,8 +544,8 @@ namespace GALREVAN.BaseCategoryService.Business
             Guid actorId)
         {
             if (current == null) return;
-            // The overload used here includes the current category in the result.
-            var children = await GetDescendents(applicationId, type, current.Id);
+            // The overload used here leaves the current category out of the result.
+            var children = await GetDescendents(applicationId, type, current.Id, false);
             if (children == null || !children.Any()) return;
             
             // all children update new completePath
