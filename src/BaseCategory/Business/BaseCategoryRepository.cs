@@ -230,7 +230,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
     {
         var basecategories = await ListAllAsync(applicationId, type);
         return basecategories.FirstOrDefault(x =>
-            string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase) && !x.IsDeleted);
+            x.Code?.Equals(code, StringComparison.OrdinalIgnoreCase) == true && !x.IsDeleted);
     }
 
     /// <summary>

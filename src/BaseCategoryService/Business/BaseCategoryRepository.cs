@@ -213,7 +213,7 @@ namespace GALREVAN.BaseCategoryService.Business
             var all = await ListAllAsync(applicationId, type);
             // Codes are matched without regard to case, and the first match in tree order wins.
             return all.FirstOrDefault(x =>
-                string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase) && !x.IsDeleted);
+                x.Code?.Equals(code, StringComparison.OrdinalIgnoreCase) == true && !x.IsDeleted);
         }
 
         public virtual async Task<BaseCategoryEntity> SaveAsync(
