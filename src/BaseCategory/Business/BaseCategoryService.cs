@@ -39,8 +39,6 @@ namespace GALREVAN.BaseCategory.Business
 
         public virtual async Task<IEnumerable<BaseCategoryEntity>> ListAllAsync(Guid applicationId, string type)
         {
-            var queryModel = new BaseCategoryQueryModel();
-
             return await ListAllAsync(applicationId, type, false);
         }
 
@@ -195,7 +193,7 @@ namespace GALREVAN.BaseCategory.Business
             // the add fail with "CodeExists".
             var available = await IsCodeAvailable(applicationId, type, category.Id, category.Code);
             if (!available)
-                throw new ArgumentException("CodeExists");
+                throw new ArgumentException(IBaseCategoryService.Message_CodeExists);
             var result = await AddAsync(applicationId, type, new BaseCategoryEntity[] { category }, actorId);
             var savedCategory = result?.FirstOrDefault();
             if (savedCategory == null)
@@ -263,7 +261,7 @@ namespace GALREVAN.BaseCategory.Business
             category.Id = categoryId;
             var available = await IsCodeAvailable(applicationId, type, category.Id, category.Code);
             if (!available)
-                throw new ArgumentException("CodeExists");
+                throw new ArgumentException(IBaseCategoryService.Message_CodeExists);
             return (await UpdateAsync(applicationId, type, new BaseCategoryEntity[] { category }, actorId))
                 .FirstOrDefault();
         }
@@ -327,7 +325,7 @@ namespace GALREVAN.BaseCategory.Business
                     // fields. StatusObj and IsActive fall back to the stored values (the entity's
                     // defaults for a new category) when the patch leaves them null. Every other
                     // field is passed exactly as given in the patch, including nulls.
-                    var viewModel = new BaseCategoryEntity
+                    var updatedBaseCategory = new BaseCategoryEntity
                         {
                             Id = item.Id ?? Guid.Empty,
                         ParentId = item.ParentId,
@@ -353,7 +351,7 @@ namespace GALREVAN.BaseCategory.Business
 
                     // Hooks receive this built entity, not the patch itself. Changes a hook makes
                     // to it do not reach the save below.
-                    await interceptor.Intercept(applicationId, old, viewModel, requestUser);
+                    await interceptor.Intercept(applicationId, old, updatedBaseCategory, requestUser);
                 }
             }
 
