@@ -127,12 +127,12 @@ public class BaseCategoryRepository : IBaseCategoryRepository
         if (category == null) return null;
         if (containCurrent)
             return all.Where(x =>
-                    x.Type == type && x.c_left <= (category.c_left) &&
-                    x.c_right >= (category.c_right)
+                    x.Type == type && x.c_left <= category.c_left &&
+                    x.c_right >= category.c_right
                 ).OrderBy(x => x.c_left);
         return all.Where(x =>
-                x.Type == type && x.c_left < (category.c_left) &&
-                x.c_right > (category.c_right)
+                x.Type == type && x.c_left < category.c_left &&
+                x.c_right > category.c_right
             ).OrderBy(x => x.c_left);
     }
 
@@ -184,12 +184,12 @@ public class BaseCategoryRepository : IBaseCategoryRepository
         if (category == null) return null;
         if (containCurrent)
             return all.Where(x =>
-                    x.Type == type && x.c_left >= (category.c_left) &&
-                    x.c_right <= (category.c_right)
+                    x.Type == type && x.c_left >= category.c_left &&
+                    x.c_right <= category.c_right
                 ).OrderBy(x => x.c_left);
         return all.Where(x =>
-                x.Type == type && x.c_left > (category.c_left) &&
-                x.c_right < (category.c_right)
+                x.Type == type && x.c_left > category.c_left &&
+                x.c_right < category.c_right
             ).OrderBy(x => x.c_left);
     }
 
@@ -302,7 +302,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
             // An empty id is replaced by a GUID derived from the application, type and code.
             // Saving the same code twice therefore yields the same id instead of a duplicate key.
             if (category.Id == Guid.Empty)
-                category.Id = ($"{applicationId}{type}{category.Code}").GenerateGuidFromString();
+                category.Id = $"{applicationId}{type}{category.Code}".GenerateGuidFromString();
             else
                 @base = await _dbContext.Categories.FirstOrDefaultAsync(x =>
                     x.Id == category.Id && x.ApplicationId == applicationId && x.Type == type);
@@ -509,10 +509,10 @@ public class BaseCategoryRepository : IBaseCategoryRepository
     )
     {
         var deleted = new List<BaseCategoryEntity>();
-        foreach (var deldeleteId in deleteIds)
+        foreach (var deleteId in deleteIds)
         {
             // Reads without the cache so that the flag is set on a row the context loads fresh.
-            var category = await FindWithoutCacheAsync(applicationId, type, deldeleteId);
+            var category = await FindWithoutCacheAsync(applicationId, type, deleteId);
             if (category == null) continue;
             // Soft delete only: the row stays, and every query here filters on IsDeleted.
             category.IsDeleted = true;
@@ -762,7 +762,7 @@ public class BaseCategoryRepository : IBaseCategoryRepository
         InvalidCache(applicationId, type);
     }
 
-    private object BuildSelectAllColumns()
+    private string BuildSelectAllColumns()
     {
         return @"
        [Id]
@@ -803,6 +803,6 @@ public class BaseCategoryRepository : IBaseCategoryRepository
     /// </summary>
     private string BuildAllCacheKey(Guid applicationId, string type)
     {
-        return (CachePrefix + "All-" + applicationId) + "-" + type;
+        return CachePrefix + "All-" + applicationId + "-" + type;
     }
 }
