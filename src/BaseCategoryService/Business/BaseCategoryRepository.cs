@@ -360,8 +360,7 @@ namespace GALREVAN.BaseCategoryService.Business
             var updated = new List<BaseCategoryEntity>();
             foreach (var model in patchRequestModels)
             {
-                var model1 = model;
-                var entity = model1.Id.HasValue ? await FindAsync(applicationId, type, model1.Id.Value) : null;
+                var entity = model.Id.HasValue ? await FindAsync(applicationId, type, model.Id.Value) : null;
                 var createNew = false;
                 // Lookup order is id first, then code. Only when both miss is a new row created,
                 // reusing the given id if it is non-empty.
